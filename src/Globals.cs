@@ -17,6 +17,8 @@ namespace ElveVo {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "18.0.0.0")]
     internal sealed partial class Globals {
         
+        private static ThisAddIn _ThisAddIn;
+
         private static Microsoft.Office.Tools.Outlook.Factory _factory;
 
         private static ThisRibbonCollection _ThisRibbonCollection;

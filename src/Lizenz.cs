@@ -72,7 +72,8 @@ namespace ElveVo
         {
             try
             {
-                string antwort = Anfrage(ServerUrl.TrimEnd('/') + "/api/aktivieren", schluessel, email);
+                string server = string.IsNullOrWhiteSpace(Einstellungen.Aktuell.LizenzServerUrl) ? ServerUrl : Einstellungen.Aktuell.LizenzServerUrl;
+                string antwort = Anfrage(server.TrimEnd('/') + "/api/aktivieren", schluessel, email);
                 // Acceptance needs this exact text in the response. Any other or missing answer
                 // counts as a rejection, not as an outage.
                 if (antwort != null && antwort.Contains("\"ok\":true"))

@@ -110,7 +110,7 @@ namespace ElveVo
                 }
 
                 byte[] klartextMime = MimeAusMailBauen(mail);
-                string fehler;
+                List<string> fehler;
                 byte[] verschluesselt = GnuPg.Verschluesseln(klartextMime, schluesselliste, out fehler);
 
                 // null means encryption failed; the mail is then blocked, not sent in plain text.

@@ -51,6 +51,51 @@ namespace ElveVo
         private System.Windows.Forms.Timer _warteTimer;
         private readonly Random _zufall = new Random();
 
+        // Alle Posteingänge und Gesendet-Ordner anmelden, Explorer beobachten, Timer anwerfen.
+        internal void Starten(Outlook.Application anwendung)
+        {
+            _anwendung = anwendung;
+            foreach (Outlook.Store postfach in anwendung.Session.Stores)
+            {
+                try
+                {
+                    var eingang = (Outlook.Folder)postfach.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderInbox);
+                    // The Items object is kept in the list, otherwise its ItemAdd event dies with it.
+                    Outlook.Items eintraege = eingang.Items;
+                    Outlook.Store eigner = postfach;
+                    eintraege.ItemAdd += eintrag => NeuerEintrag(eintrag, eigner);
+                    _ueberwachteOrdner.Add(eintraege);
+                    _posteingaenge.Add(eingang);
+                    _gesendetOrdner.Add((Outlook.Folder)postfach.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderSentMail));
+                }
+                catch (Exception ex)
+                {
+                    Protokoll.Schreiben("Hinweis: Postfach wird nicht überwacht: " + ex.Message);
+                }
+            }
+
+            _explorerListe = anwendung.Explorers;
+            foreach (Outlook.Explorer fenster in _explorerListe) { ExplorerAnmelden(fenster); }
+            _explorerListe.NewExplorer += ExplorerAnmelden;
+
+            _auswahlTimer = new System.Windows.Forms.Timer { Interval = 500 };
+            _auswahlTimer.Tick += (s, e) => { _auswahlTimer.Stop(); AngeklickteMailPruefen(); };
+            _warteTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+            _warteTimer.Tick += (s, e) => WarteschlangeAbarbeiten();
+            _nachVersandTimer = new System.Windows.Forms.Timer { Interval = 60 * 1000 };
+            _nachVersandTimer.Tick += (s, e) => NachVersandSchritt();
+            // Die erste Kontrolle kurz nach dem Start, danach alle 5 Minuten.
+            _kontrollTimer = new System.Windows.Forms.Timer { Interval = 10 * 1000 };
+            _kontrollTimer.Tick += (s, e) => { _kontrollTimer.Interval = 5 * 60 * 1000; Kontrolldurchlauf(); };
+            _kontrollTimer.Start();
+        }
+
+        private void ExplorerAnmelden(Outlook.Explorer fenster)
+        {
+            _explorer.Add(fenster);
+            fenster.SelectionChange += () => AuswahlGeaendert(fenster);
+        }
+
         // Neue Mail in einem Ordner. Bei einem geteilten Postfach ohne Automatik wird sie
         // nicht sofort verarbeitet, sondern nach einer zufälligen Wartezeit von 5 bis 30
         // Sekunden; sonst geht sie direkt an die Entschlüsselung.

@@ -5,6 +5,12 @@ namespace ElveVo {
     [global::System.Security.Permissions.PermissionSet(global::System.Security.Permissions.SecurityAction.Demand, Name="FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.Outlook.OutlookAddInBase {
 
+        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
+
+        private global::System.Object missing = global::System.Type.Missing;
+
+        internal Microsoft.Office.Interop.Outlook.Application Application;
+
         protected override global::Microsoft.Office.Core.IRibbonExtensibility CreateRibbonExtensibilityObject() {
             return new PgpRibbon();
         }

@@ -157,8 +157,32 @@ namespace ElveVo
             }
         }
 
+        /// <summary>Die Postfachüberwachung; null, solange sie nicht läuft (z.B. ohne gültige Lizenz).</summary>
+        internal PostfachUeberwachung Ueberwachung { get; private set; }
+
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            Protokoll.AlteEintraegeLoeschen(30);
+            Zustaendigkeit.MeineAdresse = MeineAdresse();
+            StartUebersichtSchreiben();
+
+            // Ohne gültige Lizenz bleiben Sende-Verschlüsselung und Überwachung aus.
+            Lizenz.Pruefen(Zustaendigkeit.MeineAdresse);
+            if (!Lizenz.Aktiv)
+            {
+                System.Windows.Forms.MessageBox.Show(Lizenz.Meldung, "ITS MailPGP",
+                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return;
+            }
+
+            Application.ItemSend += Application_ItemSend;
+            Ueberwachung = new PostfachUeberwachung();
+            Ueberwachung.Starten(Application);
+        }
+
         private void ThisAddIn_Shutdown(object sender, System.EventArgs e)
         {
+            if (Ueberwachung != null) Ueberwachung.Beenden();
         }
 
         #region VSTO generated code

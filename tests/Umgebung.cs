@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using ElveVo;
+using Microsoft.Office.Interop.Outlook;
+using Microsoft.Office.Tools.Outlook;
+using Microsoft.VisualStudio.Tools.Applications.Runtime;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ElveVo.Tests
+{
+    /// <summary>
+    /// One run folder for all tests: settings and log (XDG_DATA_HOME), a keyring (GNUPGHOME) with the
+    /// own key "ich@firma.example" (passphrase "geheim") and public keys of others, and the Gpg4win
+    /// paths of stubs/gpg4win in the working directory.
+    /// </summary>
+    internal static class Umgebung
+    {
+        internal const string Ich = "ich@firma.example", Kennwort = "geheim";
+        internal static readonly string Wurzel, Gnupg, Fremd;
+
+        static Umgebung()
+        {
+            Wurzel = Path.Combine(Path.GetTempPath(), "ElveVo-Tests-" + Guid.NewGuid().ToString("N"));
+            Gnupg = Path.Combine(Wurzel, "gnupg");
+            Fremd = Path.Combine(Wurzel, "fremd");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Wurzel, "daten"));
+            foreach (string home in new[] { Gnupg, Fremd })
+            {
+                Directory.CreateDirectory(home);
+                File.WriteAllText(Path.Combine(home, "gpg-agent.conf"), "default-cache-ttl 0\nmax-cache-ttl 0\n");
+            }
+            Gpg(Gnupg, "--pinentry-mode loopback --passphrase " + Kennwort + " --quick-gen-key " + Ich + " future-default default 0");
+            // Keys whose private part lives elsewhere: recipients and a key for a rule.
+            foreach (string adresse in new[] { "kunde@partner.example", "gruppe@partner.example", "chef@firma.example" })
+                Gpg(Fremd, "--pinentry-mode loopback --passphrase \"\" --quick-gen-key " + adresse + " future-default default 0");
+            File.WriteAllText(Path.Combine(Wurzel, "fremd.asc"), Gpg(Fremd, "--armor --export"));
+            Gpg(Gnupg, "--import \"" + Path.Combine(Wurzel, "fremd.asc") + "\"");
+            Environment.SetEnvironmentVariable("GNUPGHOME", Gnupg);
+
+            string lauf = Path.Combine(Wurzel, "lauf");
+            Process.Start(new ProcessStartInfo("sh", "\"" + Path.Combine(Repo, "stubs", "gpg4win") + "\" \"" + lauf + "\"") { UseShellExecute = false }).WaitForExit();
+            Directory.SetCurrentDirectory(lauf);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                foreach (string home in new[] { Gnupg, Fremd }) Gpg(home, "--kill gpg-agent", "gpgconf");
+            };
+        }
+
+        internal static string Repo
+        {
+            get
+            {
+                string d = AppDomain.CurrentDomain.BaseDirectory;
+                while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
+                return d;
+            }
+        }
+
+        internal static string Gpg(string home, string argumente, string programm = "gpg")
+        {
+            var info = new ProcessStartInfo(programm, (programm == "gpg" ? "--batch " : "") + argumente)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["GNUPGHOME"] = home;
+            using (var p = Process.Start(info))
+            {
+                var fehler = p.StandardError.ReadToEndAsync();
+                string aus = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return aus;
+            }
+        }
+
+        /// <summary>Fresh settings (and no log, no licence date) for one test.</summary>
+        internal static Einstellungen Einstellen(Action<Einstellungen> aenderung = null)
+        {
+            foreach (string datei in new[] { Protokoll.Dateipfad, Path.Combine(Path.GetDirectoryName(Protokoll.Dateipfad), "lizenz.dat") })
+                if (File.Exists(datei)) File.Delete(datei);
+            var e = new Einstellungen();
+            aenderung?.Invoke(e);
+            e.Speichern();
+            return e;
+        }
+
+        internal static string Protokolltext => File.Exists(Protokoll.Dateipfad) ? File.ReadAllText(Protokoll.Dateipfad) : "";
+
+        /// <summary>Loads the add-in the way the VSTO runtime does: construct, then drive it through IEntryPoint.</summary>
+        internal static ThisAddIn Laden(Application anwendung)
+        {
+            foreach (string feld in new[] { "_ThisAddIn", "_factory" })
+                typeof(Globals).GetField(feld, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            var laufzeit = new Laufzeit(anwendung);
+            var addin = new ThisAddIn(laufzeit, laufzeit);
+            IEntryPoint eintritt = addin;
+            eintritt.Initialize(laufzeit);
+            eintritt.InitializeDataBindings();
+            eintritt.FinishInitialization();
+            return addin;
+        }
+
+        internal static int FreierPort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>The maker's servers (stubs/Hersteller) on a free loopback port.</summary>
+        internal static HttpListener Hersteller(out string url, string downloads = null)
+        {
+            int port = FreierPort();
+            url = "http://127.0.0.1:" + port + "/";
+            return global::Hersteller.Server.Starten(port, downloads ?? Wurzel);
+        }
+
+        internal static string NeuerOrdner(string name)
+        {
+            string d = Path.Combine(Wurzel, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+    }
+}
