@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using Xunit;
@@ -45,6 +48,15 @@ namespace ElveVo.Tests
                 Assert.Contains("Private Schlüssel: 1 (", protokoll);
                 Assert.Contains("Regeldatei: (keine) – Regeln insgesamt: 1 (davon lokal 1)", protokoll);
                 Assert.Contains("Lizenz: ABGELEHNT – Der Lizenzschlüssel wurde", protokoll);
+                // The ribbon as Outlook asks for it: seven buttons whose callbacks exist, the lock picture.
+                var ribbon = (IRibbonExtensibility)addin.RequestService(typeof(IRibbonExtensibility).GUID);
+                XNamespace ns = "http://schemas.microsoft.com/office/2009/07/customui";
+                var knoepfe = XDocument.Parse(ribbon.GetCustomUI("Microsoft.Outlook.Explorer")).Descendants(ns + "button").ToList();
+                Assert.Equal(7, knoepfe.Count);
+                foreach (XElement knopf in knoepfe)
+                    Assert.NotNull(typeof(PgpRibbon).GetMethod((string)knopf.Attribute("onAction"), new[] { typeof(IRibbonControl) }));
+                Assert.NotNull(((PgpRibbon)ribbon).SchlossOffen_Bild(null));
+                Assert.Null(ribbon.GetCustomUI("Microsoft.Outlook.Mail.Read"));
                 ((IEntryPoint)addin).OnShutdown();
             }
         }
