@@ -53,8 +53,7 @@ namespace ElveVo.Tests
         [Fact]
         public void OhneServerGiltDieGnadenfristVierzehnTageNachDemLetztenErfolg()
         {
-            string niemand = "http://127.0.0.1:" + Umgebung.FreierPort();
-            Umgebung.Einstellen(e => { e.LizenzServerUrl = niemand; e.Lizenzschluessel = "AAAA-BBBB"; });
+            Umgebung.Einstellen();
 
             Lizenz.Pruefen(Umgebung.Ich);
             Assert.False(Lizenz.Aktiv);
@@ -77,7 +76,7 @@ namespace ElveVo.Tests
             using (Umgebung.Hersteller(out url))
             using (var dialoge = new Dialoge(Dialoge.Druecken("Abbrechen")))
             {
-                Umgebung.Einstellen(e => e.LizenzServerUrl = url);
+                Umgebung.Einstellen(e => { e.LizenzServerUrl = url; e.Lizenzschluessel = null; });
                 Lizenz.Pruefen(Umgebung.Ich);
                 Assert.Single(dialoge.Texte);
             }

@@ -19,6 +19,7 @@ namespace ElveVo.Tests
                 Umgebung.Einstellen(e =>
                 {
                     e.LizenzServerUrl = url;
+                    e.Lizenzschluessel = null;
                     e.LokaleRegeln.Add(new SendeRegel { Muster = "partner.example", Verschluesseln = true });
                 });
                 var outlook = new Application(Umgebung.Ich) { Ausgang = Umgebung.NeuerOrdner("ausgang") };

@@ -41,6 +41,8 @@ namespace ElveVo.Tests
             // Keys whose private part lives elsewhere: recipients and a key for a rule.
             foreach (string adresse in new[] { "kunde@partner.example", "gruppe@partner.example", "chef@firma.example" })
                 Gpg(Fremd, "--pinentry-mode loopback --passphrase \"\" --quick-gen-key " + adresse + " future-default default 0");
+            // A key that can only sign: it is listed, but gpg cannot encrypt to it.
+            Gpg(Fremd, "--pinentry-mode loopback --passphrase \"\" --quick-gen-key nursignatur@partner.example ed25519 sign 0");
             File.WriteAllText(Path.Combine(Wurzel, "fremd.asc"), Gpg(Fremd, "--armor --export"));
             Gpg(Gnupg, "--import \"" + Path.Combine(Wurzel, "fremd.asc") + "\"");
             Environment.SetEnvironmentVariable("GNUPGHOME", Gnupg);
@@ -78,12 +80,20 @@ namespace ElveVo.Tests
             }
         }
 
-        /// <summary>Fresh settings (and no log, no licence date) for one test.</summary>
+        /// <summary>
+        /// Fresh settings (and no log, no licence date) for one test, and the add-in's session state of a
+        /// new Outlook start. The licence key is set and its server does not answer, so the start does
+        /// not ask for a key and ends refused.
+        /// </summary>
         internal static Einstellungen Einstellen(Action<Einstellungen> aenderung = null)
         {
+            MailEntschluessler.SitzungZuruecksetzen();
+            ((HashSet<string>)typeof(MailEntschluessler).GetField("_keinPgp", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+            typeof(MailEntschluessler).GetField("_kategorieGeprueft", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+            foreach (GeheimSchluessel k in GnuPg.GeheimeSchluessel()) Kennwoerter.Vergessen(k);
             foreach (string datei in new[] { Protokoll.Dateipfad, Path.Combine(Path.GetDirectoryName(Protokoll.Dateipfad), "lizenz.dat") })
                 if (File.Exists(datei)) File.Delete(datei);
-            var e = new Einstellungen();
+            var e = new Einstellungen { LizenzServerUrl = "http://127.0.0.1:" + FreierPort(), Lizenzschluessel = "PRUEF-SCHLUESSEL" };
             aenderung?.Invoke(e);
             e.Speichern();
             return e;
@@ -103,6 +113,46 @@ namespace ElveVo.Tests
             eintritt.InitializeDataBindings();
             eintritt.FinishInitialization();
             return addin;
+        }
+
+        /// <summary>Starts Outlook with the add-in; the licence is refused and its message confirmed.</summary>
+        internal static ThisAddIn Starten(Application anwendung)
+        {
+            using (var dialoge = new Dialoge(Dialoge.Druecken("OK")))
+            {
+                ThisAddIn addin = Laden(anwendung);
+                Assert.False(Lizenz.Aktiv);
+                return addin;
+            }
+        }
+
+        /// <summary>What the start does behind a valid licence: the send hook and the monitoring.</summary>
+        internal static PostfachUeberwachung HinterDerLizenz(ThisAddIn addin)
+        {
+            MethodInfo senden = typeof(ThisAddIn).GetMethod("Application_ItemSend", BindingFlags.Instance | BindingFlags.NonPublic);
+            addin.Application.ItemSend += (ApplicationEvents_11_ItemSendEventHandler)Delegate.CreateDelegate(typeof(ApplicationEvents_11_ItemSendEventHandler), addin, senden);
+            var ueberwachung = new PostfachUeberwachung();
+            ueberwachung.Starten(addin.Application);
+            typeof(ThisAddIn).GetProperty("Ueberwachung", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(addin, ueberwachung);
+            return ueberwachung;
+        }
+
+        internal static MailItem NeueMail(Application anwendung, string an, string betreff, string text, params string[] anhaenge)
+        {
+            var mail = (MailItem)anwendung.CreateItem(OlItemType.olMailItem);
+            foreach (string adresse in an.Split(';')) mail.Recipients.Add(adresse);
+            mail.Subject = betreff;
+            if (text.StartsWith("<html")) { mail.BodyFormat = OlBodyFormat.olFormatHTML; mail.HTMLBody = text; }
+            else mail.Body = text;
+            foreach (string datei in anhaenge) mail.Attachments.Add(datei, OlAttachmentType.olByValue, Type.Missing, Path.GetFileName(datei));
+            return mail;
+        }
+
+        /// <summary>The key ID of an address's encryption subkey, as gpg lists it.</summary>
+        internal static string Unterschluessel(string adresse)
+        {
+            string zeile = Gpg(Gnupg, "--with-colons --list-keys " + adresse).Split('\n').First(z => z.StartsWith("sub:"));
+            return zeile.Split(':')[4];
         }
 
         internal static int FreierPort()

@@ -35,7 +35,7 @@ namespace Microsoft.Office.Interop.Outlook
     public class Application
     {
         internal readonly Dictionary<string, Zustand> Gespeichert = new Dictionary<string, Zustand>();
-        private int _naechsteKennung;
+        private static int _naechsteKennung;
         private int _ausgangNummer;
 
         /// <summary>Host: one store per address; the first is the user's own.</summary>
@@ -56,7 +56,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         public object CreateItem(OlItemType ItemType) { return new MailItem(this, new Zustand()); }
 
-        internal string NeueKennung() { return (++_naechsteKennung).ToString("X8") + "00000000ElveVoStandIn"; }
+        internal string NeueKennung() { return System.Threading.Interlocked.Increment(ref _naechsteKennung).ToString("X8") + "00000000ElveVoStandIn"; }
 
         internal bool Senden(MailItem mail)
         {
@@ -253,6 +253,8 @@ namespace Microsoft.Office.Interop.Outlook
         internal MailItem Ablegen(Zustand z)
         {
             z.Ordner = this;
+            z.EntryID = null;
+            z.Stand = 0;
             var mail = new MailItem(Session.App, z);
             mail.Save();
             foreach (Items beobachter in Beobachter.ToList()) beobachter.Melden(mail.Session.GetItemFromID(mail.EntryID));
