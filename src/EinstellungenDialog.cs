@@ -285,7 +285,7 @@ namespace ElveVo
             Protokoll.Schreiben("Einstellungen gespeichert (" + e.LokaleRegeln.Count + " lokale Regeln).");
         }
 
-        private int LogicalBreite(int px) => (int)Math.Round(px * (DeviceDpi / 96.0));
+        private int LogicalBreite(int px) { using (Graphics g = CreateGraphics()) return (int)Math.Round(px * (g.DpiX / 96.0)); }
 
         /// <summary>
         /// ToString supplies the text the combo box displays. Wert is the key ID that gets stored.

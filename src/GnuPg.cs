@@ -290,9 +290,13 @@ namespace ElveVo
                         : fehlerAusgabe.Contains("NO_SECKEY") ? "NO_SECKEY" : "?";
                     Protokoll.Schreiben("Entschlüsselungsversuch ohne Erfolg (" + grund
                                         + "). GnuPG meldet: " + AntwortKurz(fehlerAusgabe));
+                    // gpg 2.2 reports a wrong passphrase for a private key only as error code 11
+                    // (GPG_ERR_BAD_PASSPHRASE) of "pkdecrypt_failed", without a BAD_PASSPHRASE line.
+                    var pkFehler = System.Text.RegularExpressions.Regex.Match(fehlerAusgabe, @"ERROR pkdecrypt_failed (\d+)");
+                    bool pkKennwort = pkFehler.Success && (long.Parse(pkFehler.Groups[1].Value) & 0xFFFF) == 11;
                     // A missing passphrase is treated the same as a wrong one, so the caller can
                     // ask again.
-                    if (fehlerAusgabe.Contains("BAD_PASSPHRASE") || fehlerAusgabe.Contains("MISSING_PASSPHRASE"))
+                    if (fehlerAusgabe.Contains("BAD_PASSPHRASE") || fehlerAusgabe.Contains("MISSING_PASSPHRASE") || pkKennwort)
                     {
                         erg.FalschesKennwort = true;
                         erg.Fehlertext = "Das Kennwort ist falsch.";

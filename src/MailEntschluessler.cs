@@ -166,8 +166,9 @@ namespace ElveVo
 
                 // The ciphertext is kept as an attachment before the encrypted attachments are
                 // removed. Adding appends at the end, so anhangNummer still points to the same
-                // attachment.
-                OriginalAnhaengen(mail, verschluesselt);
+                // attachment. Only when the setting "originalAlsSicherung" is on.
+                if (Einstellungen.Aktuell.OriginalAlsSicherung)
+                    OriginalAnhaengen(mail, verschluesselt);
                 // anhangNummer is 0 when the block came from the body, and then no attachment is
                 // removed.
                 if (anhangNummer > 0)

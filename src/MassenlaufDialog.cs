@@ -221,6 +221,6 @@ namespace ElveVo
             if (_pause) _text.Text += "  (angehalten)";
         }
 
-        private int SkaliertX(int px) => (int)Math.Round(px * (DeviceDpi / 96.0));
+        private int SkaliertX(int px) { using (Graphics g = CreateGraphics()) return (int)Math.Round(px * (g.DpiX / 96.0)); }
     }
 }

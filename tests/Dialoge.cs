@@ -80,7 +80,7 @@ namespace ElveVo.Tests
         }
 
         /// <summary>Lets the test's thread handle its window messages and timers until the condition holds.</summary>
-        internal static bool Warten(Func<bool> bis, int sekunden = 20)
+        internal static bool Warten(Func<bool> bis, double sekunden = 20)
         {
             DateTime ende = DateTime.Now.AddSeconds(sekunden);
             while (!bis())

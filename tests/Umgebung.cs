@@ -148,6 +148,44 @@ namespace ElveVo.Tests
             return mail;
         }
 
+        /// <summary>
+        /// An .eml from kunde@partner.example encrypted for "fuer": PGP/MIME (HTML and an attachment
+        /// "notiz.txt" inside, "version.asc" and "encrypted.asc" outside) or an inline block in the text.
+        /// </summary>
+        internal static string PgpMail(string betreff, string klartext, bool alsMime, string fuer = Ich)
+        {
+            string ordner = NeuerOrdner("eml");
+            string klar = Path.Combine(ordner, "klar.txt"), block = Path.Combine(ordner, "block.asc");
+            File.WriteAllText(klar, !alsMime ? klartext
+                : "Content-Type: multipart/mixed; boundary=\"innen\"\r\n\r\n--innen\r\nContent-Type: text/html; charset=utf-8\r\n\r\n"
+                + "<html><body><p>" + klartext + "</p></body></html>\r\n--innen\r\nContent-Type: text/plain; name=\"notiz.txt\"\r\n"
+                + "Content-Disposition: attachment; filename=\"notiz.txt\"\r\n\r\nNotiz zu " + betreff + "\r\n--innen--\r\n");
+            Gpg(Gnupg, "--trust-model always --armor -r " + fuer + " -o \"" + block + "\" --encrypt \"" + klar + "\"");
+            string kopf = "From: kunde@partner.example\r\nTo: " + Ich + "\r\nSubject: " + betreff + "\r\nMIME-Version: 1.0\r\n";
+            string eml = Path.Combine(ordner, "mail.eml");
+            File.WriteAllText(eml, alsMime
+                ? kopf + "Content-Type: multipart/encrypted; protocol=\"application/pgp-encrypted\"; boundary=\"aussen\"\r\n\r\n"
+                  + "--aussen\r\nContent-Type: application/pgp-encrypted; name=\"version.asc\"\r\nContent-Disposition: attachment; filename=\"version.asc\"\r\n\r\n"
+                  + "Version: 1\r\n\r\n--aussen\r\nContent-Type: application/octet-stream; name=\"encrypted.asc\"\r\n"
+                  + "Content-Disposition: inline; filename=\"encrypted.asc\"\r\n\r\n" + File.ReadAllText(block) + "\r\n--aussen--\r\n"
+                : kopf + "Content-Type: text/plain; charset=utf-8\r\n\r\nVorher\r\n" + File.ReadAllText(block) + "Nachher\r\n");
+            return eml;
+        }
+
+        internal static string KlarMail(string betreff)
+        {
+            string eml = Path.Combine(NeuerOrdner("eml"), "mail.eml");
+            File.WriteAllText(eml, "From: kunde@partner.example\r\nTo: " + Ich + "\r\nSubject: " + betreff + "\r\n\r\nNur Text.\r\n");
+            return eml;
+        }
+
+        /// <summary>The add-in's marker on the saved mail, null if there is none.</summary>
+        internal static string Markierung(Application anwendung, MailItem mail)
+        {
+            UserProperty p = ((MailItem)anwendung.Session.GetItemFromID(mail.EntryID)).UserProperties.Find(MailEntschluessler.MarkierungsFeld);
+            return p == null ? null : (string)p.Value;
+        }
+
         /// <summary>The key ID of an address's encryption subkey, as gpg lists it.</summary>
         internal static string Unterschluessel(string adresse)
         {

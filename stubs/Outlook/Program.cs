@@ -277,6 +277,7 @@ namespace OutlookStandIn
             {
                 var liste = new ListBox { Dock = DockStyle.Fill };
                 foreach (Folder f in ordner) liste.Items.Add(f.Store.DisplayName + " › " + f.Name);
+                liste.SelectedIndex = ordner.FindIndex(f => f.EntryID == _explorer.CurrentFolder.EntryID);
                 var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
                 var abbrechen = new Button { Text = "Abbrechen", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
                 dlg.Controls.Add(liste);
