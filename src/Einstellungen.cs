@@ -44,6 +44,7 @@ namespace ElveVo
         [DataMember(Name = "originalErsetzen")] public bool OriginalErsetzen { get; set; }
 
         [DataMember(Name = "lizenzServerUrl")] public string LizenzServerUrl { get; set; }
+        [DataMember(Name = "updateServerUrl")] public string UpdateServerUrl { get; set; }
         [DataMember(Name = "lizenzschluessel")] public string Lizenzschluessel { get; set; }
         // Eigener Schlüssel bzw. Adresse für gesendete verschlüsselte Mails.
         // Leer = ermittelte Absenderadresse.

@@ -36,7 +36,8 @@ namespace ElveVo
                 // Set before each request because the process-wide default may not include TLS
                 // 1.2.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                string html = Holen(BasisUrl + "/");
+                string basis = string.IsNullOrWhiteSpace(Einstellungen.Aktuell.UpdateServerUrl) ? BasisUrl : Einstellungen.Aktuell.UpdateServerUrl.TrimEnd('/');
+                string html = Holen(basis + "/");
 
                 Version beste = null;
                 string datei = null;
@@ -50,7 +51,7 @@ namespace ElveVo
                 if (beste == null) { info.Fehler = "Auf der Download-Seite wurde kein Setup gefunden."; return info; }
 
                 info.NeueVersion = beste;
-                info.InstallerUrl = BasisUrl + "/download/" + datei;
+                info.InstallerUrl = basis + "/download/" + datei;
                 // Reported as available only when strictly newer; an equal version is not an
                 // update.
                 info.Verfuegbar = KleinerAls(EigeneVersion, beste);

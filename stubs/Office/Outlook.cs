@@ -70,6 +70,7 @@ namespace Microsoft.Office.Interop.Outlook
             if (Ausgang != null)
             {
                 Directory.CreateDirectory(Ausgang);
+                while (File.Exists(Path.Combine(Ausgang, (_ausgangNummer + 1) + ".eml"))) _ausgangNummer++;
                 using (var datei = File.Create(Path.Combine(Ausgang, (++_ausgangNummer) + ".eml")))
                     nachricht.WriteTo(datei);
             }
