@@ -192,7 +192,7 @@ namespace Microsoft.Office.Interop.Outlook
         private readonly List<Store> _liste;
         internal Stores(List<Store> liste) { _liste = liste; }
         public int Count => _liste.Count;
-        public Store this[object Index] => Index is string name ? _liste.First(s => s.DisplayName == name) : _liste[(int)Index - 1];
+        public Store this[object Index] => _liste[Convert.ToInt32(Index) - 1];
         public IEnumerator GetEnumerator() { return _liste.GetEnumerator(); }
     }
 
@@ -219,7 +219,6 @@ namespace Microsoft.Office.Interop.Outlook
         public string DisplayName { get; }
         public string StoreID { get; }
         public PropertyAccessor PropertyAccessor { get; }
-        public Folder GetRootFolder() { return Posteingang; }
 
         public Folder GetDefaultFolder(OlDefaultFolders FolderType)
         {
@@ -263,7 +262,7 @@ namespace Microsoft.Office.Interop.Outlook
         }
     }
 
-    public class Items : IEnumerable
+    public class Items
     {
         private readonly Folder _ordner;
         private readonly List<string> _auswahl;
@@ -274,7 +273,6 @@ namespace Microsoft.Office.Interop.Outlook
         private List<string> Kennungen => _auswahl ?? _ordner.Inhalt;
         public int Count => Kennungen.Count;
         public object this[object Index] => _ordner.Session.GetItemFromID(Kennungen[Convert.ToInt32(Index) - 1]);
-        public IEnumerator GetEnumerator() { return Kennungen.ToList().Select(k => _ordner.Session.GetItemFromID(k)).GetEnumerator(); }
 
         public event ItemsEvents_ItemAddEventHandler ItemAdd
         {
@@ -345,7 +343,6 @@ namespace Microsoft.Office.Interop.Outlook
         public DateTime ReceivedTime => Daten.ReceivedTime;
         public DateTime SentOn => Daten.SentOn;
         public string SenderEmailAddress => Daten.Absender;
-        public string To => string.Join("; ", Daten.Empfaenger);
         public string Body { get => Daten.Text; set => Daten.Text = value ?? ""; }
 
         /// <summary>Setting the HTML body also sets Body to its text, as Outlook does.</summary>
@@ -365,7 +362,7 @@ namespace Microsoft.Office.Interop.Outlook
         public Attachments Attachments => new Attachments(Daten.Anhaenge);
         public UserProperties UserProperties => new UserProperties(Daten.Benutzerfelder);
         public PropertyAccessor PropertyAccessor => new PropertyAccessor(Daten.Eigenschaften);
-        public Account SendUsingAccount { get => new Account(Session.CurrentUser.Address); set { } }
+        public Account SendUsingAccount => new Account(Session.CurrentUser.Address);
 
         /// <summary>Stores this copy; an item changed meanwhile by another copy cannot be saved.</summary>
         public void Save()
@@ -441,7 +438,6 @@ namespace Microsoft.Office.Interop.Outlook
         private readonly AnhangDaten _a;
         internal Attachment(List<AnhangDaten> liste, AnhangDaten a) { _liste = liste; _a = a; }
         public string FileName => _a.Name;
-        public string DisplayName => _a.Name;
         public int Size => _a.Bytes.Length;
         public PropertyAccessor PropertyAccessor => new PropertyAccessor(_a.Eigenschaften);
         public void SaveAsFile(string Path) { File.WriteAllBytes(Path, _a.Bytes); }
@@ -479,8 +475,6 @@ namespace Microsoft.Office.Interop.Outlook
     {
         private readonly Dictionary<string, object> _werte;
         internal UserProperties(Dictionary<string, object> werte) { _werte = werte; }
-        public int Count => _werte.Count;
-
         public UserProperty Find(string Name, object Custom = null)
         {
             return _werte.ContainsKey(Name) ? new UserProperty(_werte, Name) : null;
@@ -515,7 +509,6 @@ namespace Microsoft.Office.Interop.Outlook
     {
         internal Recipient(string adresse) { Address = adresse; }
         public string Address { get; }
-        public string Name => Address;
         public AddressEntry AddressEntry => new AddressEntry(Address);
     }
 
@@ -559,7 +552,6 @@ namespace Microsoft.Office.Interop.Outlook
     public class Categories : IEnumerable
     {
         private readonly List<Category> _liste = new List<Category>();
-        public int Count => _liste.Count;
         public IEnumerator GetEnumerator() { return _liste.ToList().GetEnumerator(); }
 
         public Category Add(string Name, object Color = null, object ShortcutKey = null)
@@ -609,13 +601,12 @@ namespace Microsoft.Office.Interop.Outlook
         public void AddToSelection(object Item) { _auswahl.Add((MailItem)Item); SelectionChange?.Invoke(); }
     }
 
-    public class Selection : IEnumerable
+    public class Selection
     {
         private readonly List<object> _liste;
         internal Selection(List<object> liste) { _liste = liste; }
         public int Count => _liste.Count;
         public object this[object Index] => _liste[Convert.ToInt32(Index) - 1];
-        public IEnumerator GetEnumerator() { return _liste.GetEnumerator(); }
     }
 
     public class Inspector { }
