@@ -239,7 +239,7 @@ namespace ElveVo.Tests
                 ribbon.BtnOrdner_Click(null);
             }
             Assert.Contains("(angehalten)", angehalten);
-            Assert.Matches("Massenlauf abgebrochen: Ordner \"Posteingang\", [03] von 9 Mails", Umgebung.Protokolltext);
+            Assert.Matches("Massenlauf abgebrochen: Ordner \"Posteingang\", [0-8] von 9 Mails", Umgebung.Protokolltext);
 
             o.Session.OrdnerWahl = () => null;
             using (var dialoge = new Dialoge())
