@@ -214,11 +214,7 @@ namespace OutlookStandIn
             Console.WriteLine("Betreff: " + mail.Subject);
             Console.WriteLine("Klasse: " + mail.MessageClass);
             Console.WriteLine("Kategorien: " + mail.Categories);
-            foreach (string feld in new[] { MailEntschluesslerFeld })
-            {
-                UserProperty p = mail.UserProperties.Find(feld);
-                if (p != null) Console.WriteLine("Feld " + feld + ": " + p.Value);
-            }
+            if (Markierung(mail) != null) Console.WriteLine("Feld " + MailEntschluesslerFeld + ": " + Markierung(mail));
             for (int i = 1; i <= mail.Attachments.Count; i++)
                 Console.WriteLine("Anhang: " + mail.Attachments[i].FileName + " (" + mail.Attachments[i].Size + " Bytes)");
             Console.WriteLine("Text:");
@@ -227,6 +223,9 @@ namespace OutlookStandIn
         }
 
         private const string MailEntschluesslerFeld = "ElveVo";
+
+        // The add-in's marker on a mail ("entschluesselt …" or "fehler: …"), null if there is none.
+        private static object Markierung(MailItem mail) => mail.UserProperties.Find(MailEntschluesslerFeld)?.Value;
 
         private string Zeile(int i)
         {
@@ -244,7 +243,7 @@ namespace OutlookStandIn
             foreach (string k in kennungen)
             {
                 var m = (MailItem)_outlook.Session.GetItemFromID(k);
-                zeilen.Add(new[] { (zeilen.Count + 1).ToString(), m.Subject, m.SenderEmailAddress, m.MessageClass + (m.UserProperties.Find(MailEntschluesslerFeld) != null ? "  (" + m.UserProperties.Find(MailEntschluesslerFeld).Value + ")" : "") });
+                zeilen.Add(new[] { (zeilen.Count + 1).ToString(), m.Subject, m.SenderEmailAddress, m.MessageClass + (Markierung(m) != null ? "  (" + Markierung(m) + ")" : "") });
             }
             string stand = string.Join("|", zeilen.Select(z => string.Join(";", z)));
             _ordnerAnzeige.Text = "  " + ordner.Store.DisplayName + " › " + ordner.Name;
