@@ -52,7 +52,7 @@ namespace ElveVo
 
         /// <summary>
         /// DataContractJsonSerializer does not run this constructor when reading. These defaults
-        /// only apply to new objects, and a list missing from the file stays null.
+        /// only apply to new objects; Laden replaces a list missing from the file with an empty one.
         /// </summary>
         public Einstellungen()
         {
@@ -93,7 +93,9 @@ namespace ElveVo
                     var serializer = new DataContractJsonSerializer(typeof(Einstellungen));
                     using (var eingang = new MemoryStream(block))
                     {
-                        return (Einstellungen)serializer.ReadObject(eingang);
+                        var gelesen = (Einstellungen)serializer.ReadObject(eingang);
+                        if (gelesen.LokaleRegeln == null) { gelesen.LokaleRegeln = new List<SendeRegel>(); }
+                        return gelesen;
                     }
                 }
             }

@@ -189,15 +189,17 @@ namespace ElveVo
                     _gesendetSchluessel.Items.Add(new SchluesselEintrag { Anzeige = s.Benutzer + "  (" + s.KeyId + ")", Wert = s.KeyId });
             }
             catch { /* gpg fehlt – nur die Auto-Option bleibt */ }
-            // The automatic entry is the default. The loop below selects a stored key only if it
-            // matches a Wert case-insensitively. If the stored key is no longer listed, the
-            // automatic entry stays selected, and saving clears the stored key.
+            // The automatic entry is the default. The loop below selects a stored key if it
+            // matches a Wert case-insensitively. A stored key or address that is not listed gets
+            // an entry of its own, so saving keeps it.
             _gesendetSchluessel.SelectedIndex = 0;
             var aktuellerSchluessel = (einst.GesendetSchluessel ?? "").Trim();
             for (int i = 0; i < _gesendetSchluessel.Items.Count; i++)
                 if (((SchluesselEintrag)_gesendetSchluessel.Items[i]).Wert
                     .Equals(aktuellerSchluessel, StringComparison.OrdinalIgnoreCase))
                 { _gesendetSchluessel.SelectedIndex = i; break; }
+            if (_gesendetSchluessel.SelectedIndex == 0 && aktuellerSchluessel != "")
+                _gesendetSchluessel.SelectedIndex = _gesendetSchluessel.Items.Add(new SchluesselEintrag { Anzeige = aktuellerSchluessel, Wert = aktuellerSchluessel });
             zeileGesendet.Controls.Add(_gesendetSchluessel, 1, 0);
             raster.Controls.Add(zeileGesendet);
 

@@ -380,10 +380,12 @@ namespace ElveVo
                     System.Threading.Tasks.Task<string> ausgabe = prozess.StandardOutput.ReadToEndAsync();
                     System.Threading.Tasks.Task<string> fehler = prozess.StandardError.ReadToEndAsync();
                     // The passphrase is sent as the only stdin line, which matches --passphrase-fd
-                    // 0. stdin is always closed, so gpg never waits for more input.
+                    // 0. stdin is always closed, so gpg never waits for more input. It goes out as
+                    // UTF-8 bytes, as gpg expects; StandardInput would use the console code page.
                     if (kennwortZeile != null)
                     {
-                        prozess.StandardInput.WriteLine(kennwortZeile);
+                        byte[] zeile = new UTF8Encoding(false).GetBytes(kennwortZeile + prozess.StandardInput.NewLine);
+                        prozess.StandardInput.BaseStream.Write(zeile, 0, zeile.Length);
                         prozess.StandardInput.Flush();
                     }
                     prozess.StandardInput.Close();

@@ -512,7 +512,7 @@ namespace ElveVo
             {
                 mail.Attachments.Add(datei, Outlook.OlAttachmentType.olByValue,
                     Type.Missing, Path.GetFileName(datei));
-                try { File.Delete(datei); } catch { }
+                try { File.Delete(datei); Directory.Delete(Path.GetDirectoryName(datei)); } catch { }
             }
         }
 
@@ -573,7 +573,8 @@ namespace ElveVo
         private static string TempDateiName(string wunschName)
         {
             // Characters that are invalid in file names become '_'. Each call gets its own GUID
-            // folder, so attachments with the same name do not collide.
+            // folder, so attachments with the same name do not collide; callers delete the file
+            // and then the folder.
             foreach (char c in Path.GetInvalidFileNameChars())
                 wunschName = wunschName.Replace(c, '_');
             string ordner = Path.Combine(Path.GetTempPath(),
@@ -647,7 +648,7 @@ namespace ElveVo
             File.WriteAllBytes(tmp, verschluesselt);
             mail.Attachments.Add(tmp, Outlook.OlAttachmentType.olByValue, Type.Missing,
                 "Original-verschluesselt.asc");
-            try { File.Delete(tmp); } catch { }
+            try { File.Delete(tmp); Directory.Delete(Path.GetDirectoryName(tmp)); } catch { }
         }
 
         /// <summary>Entfernt den verschlüsselten Hauptanhang und "version.asc".</summary>

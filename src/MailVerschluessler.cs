@@ -240,9 +240,10 @@ namespace ElveVo
                     }
                     catch (Exception ex)
                     {
-                        // An attachment that cannot be read is left out of the encrypted message,
-                        // and sending continues with the rest.
+                        // An attachment that cannot be read stops the encryption; VorDemSenden then
+                        // tells the user and blocks the send, so the mail never goes out without it.
                         Protokoll.Schreiben("Hinweis: Anhang \"" + anhang.FileName + "\" nicht lesbar: " + ex.Message);
+                        throw;
                     }
                 }
 

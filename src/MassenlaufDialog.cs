@@ -106,6 +106,11 @@ namespace ElveVo
             catch (Exception e)
             {
                 Protokoll.Schreiben("FEHLER beim Zählen im Massenlauf: " + e.Message);
+                // Without a complete count the run does not start; closing logs a partial count as
+                // "abgebrochen".
+                _text.Text = "Die Mails konnten nicht gezählt werden: " + e.Message;
+                _pauseKnopf.Enabled = false;
+                return;
             }
 
             // The maximum stays at least 1, so an empty folder still gives the progress bar a

@@ -187,16 +187,19 @@ namespace ElveVo
         {
             if (MailEntschluessler.InArbeit) { return; }
             Outlook.Selection auswahl = null;
+            object eintrag = null;
             try
             {
                 if (_auswahlExplorer == null) { return; }
                 auswahl = _auswahlExplorer.Selection;
                 // mehrere markierte Mails auf einmal: nicht eigenmächtig losarbeiten
                 if (auswahl == null || auswahl.Count != 1) { return; }
-                var mail = auswahl[1] as Outlook.MailItem;
+                eintrag = auswahl[1];
+                var mail = eintrag as Outlook.MailItem;
                 if (mail != null) { MailEntschluessler.Verarbeite(mail); }
             }
             catch { }
+            finally { ComFreigabe.Freigeben(eintrag); ComFreigabe.Freigeben(auswahl); }
         }
 
         /// <summary>
@@ -242,7 +245,7 @@ namespace ElveVo
             if (!unvollstaendig) { _letzteKontrolle = jetzt; }
             Protokoll.Schreiben("Kontrolle: " + geprueft + " Mails seit " + von.ToString("dd.MM. HH:mm")
                 + " geprüft in " + sw.Elapsed.TotalSeconds.ToString("0.0") + " Sekunden"
-                + (unvollstaendig ? " (nicht alle Ordner, Kennwortfenster war offen)." : "."));
+                + (unvollstaendig ? " (nicht alle Ordner, Kennwortfenster war offen oder Ordner nicht lesbar)." : "."));
         }
 
         // Nach dem Absenden: 15 Minuten lang zusaetzlich die Gesendet-Ordner pruefen.
@@ -275,8 +278,8 @@ namespace ElveVo
 
         // Nur die per Restrict gefilterten Eintraege durchgehen; jeder wird gleich
         // wieder freigegeben.
-        // -1: die Vorgänge wurden NICHT abgearbeitet (Entschlüsselung lief schon) - der
-        // Ordner muss beim nächsten Durchgang mit allen seinen Mails neu dran.
+        // -1: die Vorgänge wurden NICHT abgearbeitet (Entschlüsselung lief schon oder Ordner
+        // nicht lesbar) - der Ordner muss beim nächsten Durchgang mit allen seinen Mails neu dran.
         private static int OrdnerNachpruefen(Outlook.Folder ordner, string filter)
         {
             // Returns -1 without touching the folder, so the caller treats it as not checked.
@@ -308,6 +311,7 @@ namespace ElveVo
             catch (Exception ex)
             {
                 Protokoll.Schreiben("Hinweis: Kontrolldurchlauf gestört: " + ex.Message);
+                anzahl = -1;
             }
             finally
             {
@@ -317,8 +321,8 @@ namespace ElveVo
                 // as the MailItem cast.
                 ComFreigabe.Aufraeumen();
             }
-            // This is the number of filter hits, including entries that are not mails. It is 0 if
-            // the folder failed before Count.
+            // This is the number of filter hits, including entries that are not mails. It is -1 if
+            // the folder failed, so the caller does not count it as checked.
             return anzahl;
         }
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 
@@ -102,8 +103,8 @@ namespace ElveVo
         }
 
         /// <summary>
-        /// Prüft das Signaturzertifikat der Setup-Datei vor dem Start: Aussteller, Inhaber
-        /// und eine Kette bis zu einer vertrauenswürdigen Stammzertifizierungsstelle.
+        /// Prüft die Signatur der Setup-Datei vor dem Start: dass sie zur Datei passt, dazu
+        /// Aussteller, Inhaber und eine Kette bis zu einer vertrauenswürdigen Stammzertifizierungsstelle.
         /// </summary>
         private static bool VonFensabexSigniert(string datei)
         {
@@ -119,13 +120,69 @@ namespace ElveVo
                 kette.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 kette.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
                 bool vertrauenswuerdig = kette.Build(cert);
-                return issuer && subject && vertrauenswuerdig;
+                bool unveraendert = SignaturPasstZurDatei(datei);
+                return issuer && subject && vertrauenswuerdig && unveraendert;
             }
             catch
             {
                 // An unsigned file makes CreateFromSignedFile throw, which ends up here as false.
                 return false;
             }
+        }
+
+        /// <summary>
+        /// WinVerifyTrust prüft die Authenticode-Signatur selbst, also ob der signierte Hash zur Datei
+        /// passt. Ohne Oberfläche und ohne Sperrlisten; ein abgelaufenes Zertifikat gilt wie in der
+        /// Kette oben weiter.
+        /// </summary>
+        private static bool SignaturPasstZurDatei(string datei)
+        {
+            var info = new WintrustDateiInfo { cbStruct = Marshal.SizeOf(typeof(WintrustDateiInfo)), pcwszFilePath = datei };
+            IntPtr zeiger = Marshal.AllocHGlobal(info.cbStruct);
+            Marshal.StructureToPtr(info, zeiger, false);
+            try
+            {
+                var daten = new WintrustDaten
+                {
+                    cbStruct = Marshal.SizeOf(typeof(WintrustDaten)),
+                    dwUIChoice = 2,          // WTD_UI_NONE
+                    fdwRevocationChecks = 0, // WTD_REVOKE_NONE
+                    dwUnionChoice = 1,       // WTD_CHOICE_FILE
+                    pFile = zeiger,
+                    dwProvFlags = 0x10       // WTD_REVOCATION_CHECK_NONE
+                };
+                Guid aktion = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+                int ergebnis = WinVerifyTrust(IntPtr.Zero, ref aktion, ref daten);
+                return ergebnis == 0 || ergebnis == unchecked((int)0x800B0101); // CERT_E_EXPIRED
+            }
+            finally
+            {
+                Marshal.DestroyStructure(zeiger, typeof(WintrustDateiInfo));
+                Marshal.FreeHGlobal(zeiger);
+            }
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr fenster, ref Guid aktion, ref WintrustDaten daten);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WintrustDateiInfo
+        {
+            internal int cbStruct;
+            internal string pcwszFilePath;
+            internal IntPtr hFile, pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WintrustDaten
+        {
+            internal int cbStruct;
+            internal IntPtr pPolicyCallbackData, pSIPClientData;
+            internal int dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+            internal IntPtr pFile;
+            internal int dwStateAction;
+            internal IntPtr hWVTStateData, pwszURLReference;
+            internal int dwProvFlags, dwUIContext;
         }
 
         private static bool KleinerAls(Version a, Version b)

@@ -61,10 +61,11 @@ namespace ElveVo
             try
             {
                 // A missing file clears the list, so every mailbox falls back to "anyone may
-                // decrypt".
+                // decrypt", and its timestamp is forgotten, so the file is read again once back.
                 if (pfad == "" || !File.Exists(pfad))
                 {
                     _eintraege = new List<Eintrag>();
+                    _dateiStand = DateTime.MinValue;
                     _geladenerPfad = pfad;
                     return;
                 }

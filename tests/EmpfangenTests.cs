@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using Xunit;
@@ -141,9 +142,47 @@ namespace ElveVo.Tests
                 Assert.InRange((DateTime.Now - an).TotalSeconds, 4.5, 32);
                 Assert.Empty(dialoge.Texte);
             }
+            // The share is briefly away and back with the file unchanged: its ranking counts again.
+            File.WriteAllText(chef, DateTime.UtcNow.ToString("o") + "\nRECHNER2");
+            File.Move(datei, datei + ".weg");
+            Zustaendigkeit.Aktualisieren();
+            File.Move(datei + ".weg", datei);
+            Zustaendigkeit.Aktualisieren();
+            Assert.False(Zustaendigkeit.DarfAutomatisch(o.Session.Stores[2], out _));
             Assert.Contains("Zuständigkeit team@firma.example: entschlüsselt chef@firma.example.", Umgebung.Protokolltext);
             Assert.Contains("Zuständigkeit team@firma.example: wird von mir entschlüsselt.", Umgebung.Protokolltext);
             ((IEntryPoint)addin).OnShutdown();
+        }
+
+        [Fact]
+        public void KennwortMitUmlautenGehtAlsUtf8AnGnuPg()
+        {
+            // A keyring of its own whose key has a passphrase with umlauts, and the console code page of a
+            // German Windows.
+            string home = Umgebung.NeuerOrdner("umlaute"), bisher = Environment.GetEnvironmentVariable("GNUPGHOME");
+            Encoding konsole = Console.InputEncoding;
+            File.WriteAllText(Path.Combine(home, "gpg-agent.conf"), "default-cache-ttl 0\nmax-cache-ttl 0\n");
+            Umgebung.Gpg(home, "--pinentry-mode loopback --passphrase Grüße --quick-gen-key " + Umgebung.Ich + " future-default default 0");
+            Umgebung.Einstellen();
+            var o = new Application(Umgebung.Ich);
+            Umgebung.Starten(o);
+            MailItem mail = o.Empfangen(Umgebung.PgpMail("Umlaute", "a", true, home: home));
+            try
+            {
+                Environment.SetEnvironmentVariable("GNUPGHOME", home);
+                Console.InputEncoding = Encoding.GetEncoding(850);
+                using (var dialoge = new Dialoge(Dialoge.Eingeben("Grüße")))
+                {
+                    Assert.Equal(Ergebnis.Entschluesselt, MailEntschluessler.Verarbeite(mail));
+                    Assert.Single(dialoge.Texte);
+                }
+            }
+            finally
+            {
+                Console.InputEncoding = konsole;
+                Environment.SetEnvironmentVariable("GNUPGHOME", bisher);
+                Umgebung.Gpg(home, "--kill gpg-agent", "gpgconf");
+            }
         }
 
         [Fact]
@@ -169,12 +208,18 @@ namespace ElveVo.Tests
                 Assert.True(Dialoge.Warten(() => Markierung(o, a) != null, 5));
                 Assert.Null(Markierung(o, b));
 
+                // The inbox's server cannot be reached: the run does not count as done, so the next one
+                // reads from three days back again.
+                o.Session.Stores[1].Getrennt = true;
+                ueberwachung.Kontrolldurchlauf();
+                o.Session.Stores[1].Getrennt = false;
                 ueberwachung.Kontrolldurchlauf();
                 Assert.Single(dialoge.Texte);
             }
             Assert.StartsWith("entschluesselt", Markierung(o, b));
             Assert.Null(Markierung(o, c));
-            Assert.Contains("Kontrolle: 3 Mails seit", Umgebung.Protokolltext);
+            Assert.Contains("(nicht alle Ordner, Kennwortfenster war offen oder Ordner nicht lesbar).", Umgebung.Protokolltext);
+            Assert.Contains("Kontrolle: 3 Mails seit " + DateTime.Now.AddDays(-3).ToString("dd.MM."), Umgebung.Protokolltext);
             ((IEntryPoint)addin).OnShutdown();
         }
 

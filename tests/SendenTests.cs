@@ -63,6 +63,10 @@ namespace ElveVo.Tests
             Assert.Equal("chef@firma.example", e.SchluesselFuer("sonder@andere.example"));
             Assert.Equal("a@voll.example", e.SchluesselFuer(" a@voll.example "));
             Assert.Equal(6, e.AlleRegeln().Count);
+
+            // A settings file without local rules (written by hand) still gives the central ones.
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(Protokoll.Dateipfad), "einstellungen.json"), "{\"zentralerRegelPfad\":\"" + datei + "\"}");
+            Assert.True(Einstellungen.Laden().MussVerschluesseln("kunde@partner.example"));
         }
 
         [Fact]
@@ -150,6 +154,20 @@ namespace ElveVo.Tests
             Assert.Equal("Bleibt hier", mail.Body);
             Assert.Equal("IPM.Note", mail.MessageClass);
             Assert.Contains("FEHLER beim Verschlüsseln. GnuPG meldet:", Umgebung.Protokolltext);
+
+            // An attachment that cannot be saved (an embedded object) blocks the mail too, instead of leaving it out.
+            Einstellungen.Aktuell.LokaleRegeln.Add(new SendeRegel { Muster = "partner.example", Verschluesseln = true });
+            string objekt = Path.Combine(Umgebung.NeuerOrdner("objekt"), "Tabelle");
+            File.WriteAllText(objekt, "eingebettet");
+            mail = Umgebung.NeueMail(o, "kunde@partner.example", "Mit Objekt", "Siehe Tabelle");
+            mail.Attachments.Add(objekt, OlAttachmentType.olOLE, Type.Missing, "Tabelle");
+            using (var dialoge = new Dialoge(Dialoge.Druecken("OK")))
+            {
+                mail.Send();
+                Assert.StartsWith("Beim Verschlüsseln ist ein Fehler aufgetreten. Die Nachricht wurde NICHT gesendet.", dialoge.Texte.Single());
+            }
+            Assert.False(File.Exists(Ausgang(o, 1)));
+            Assert.Equal("Tabelle", mail.Attachments[1].FileName);
             ((IEntryPoint)addin).OnShutdown();
         }
 

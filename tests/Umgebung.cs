@@ -152,7 +152,7 @@ namespace ElveVo.Tests
         /// An .eml from kunde@partner.example encrypted for "fuer": PGP/MIME (HTML and an attachment
         /// "notiz.txt" inside, "version.asc" and "encrypted.asc" outside) or an inline block in the text.
         /// </summary>
-        internal static string PgpMail(string betreff, string klartext, bool alsMime, string fuer = Ich)
+        internal static string PgpMail(string betreff, string klartext, bool alsMime, string fuer = Ich, string home = null)
         {
             string ordner = NeuerOrdner("eml");
             string klar = Path.Combine(ordner, "klar.txt"), block = Path.Combine(ordner, "block.asc");
@@ -160,7 +160,7 @@ namespace ElveVo.Tests
                 : "Content-Type: multipart/mixed; boundary=\"innen\"\r\n\r\n--innen\r\nContent-Type: text/html; charset=utf-8\r\n\r\n"
                 + "<html><body><p>" + klartext + "</p></body></html>\r\n--innen\r\nContent-Type: text/plain; name=\"notiz.txt\"\r\n"
                 + "Content-Disposition: attachment; filename=\"notiz.txt\"\r\n\r\nNotiz zu " + betreff + "\r\n--innen--\r\n");
-            Gpg(Gnupg, "--trust-model always --armor -r " + fuer + " -o \"" + block + "\" --encrypt \"" + klar + "\"");
+            Gpg(home ?? Gnupg, "--trust-model always --armor -r " + fuer + " -o \"" + block + "\" --encrypt \"" + klar + "\"");
             string kopf = "From: kunde@partner.example\r\nTo: " + Ich + "\r\nSubject: " + betreff + "\r\nMIME-Version: 1.0\r\n";
             string eml = Path.Combine(ordner, "mail.eml");
             File.WriteAllText(eml, alsMime

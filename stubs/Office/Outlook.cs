@@ -19,7 +19,7 @@ namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlDefaultFolders { olFolderSentMail = 5, olFolderInbox = 6 }
     public enum OlBodyFormat { olFormatUnspecified = 0, olFormatPlain = 1, olFormatHTML = 2, olFormatRichText = 3 }
-    public enum OlAttachmentType { olByValue = 1 }
+    public enum OlAttachmentType { olByValue = 1, olOLE = 6 }
     public enum OlInspectorClose { olSave = 0, olDiscard = 1, olPromptForSave = 2 }
     public enum OlUserPropertyType { olText = 1 }
     public enum OlCategoryColor { olCategoryColorNone = -1, olCategoryColorRed = 0 }
@@ -135,11 +135,12 @@ namespace Microsoft.Office.Interop.Outlook
     {
         internal string Name;
         internal byte[] Bytes;
+        internal OlAttachmentType Art = OlAttachmentType.olByValue;
         internal Dictionary<string, object> Eigenschaften = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         internal AnhangDaten Kopie()
         {
-            return new AnhangDaten { Name = Name, Bytes = Bytes, Eigenschaften = new Dictionary<string, object>(Eigenschaften, StringComparer.OrdinalIgnoreCase) };
+            return new AnhangDaten { Name = Name, Bytes = Bytes, Art = Art, Eigenschaften = new Dictionary<string, object>(Eigenschaften, StringComparer.OrdinalIgnoreCase) };
         }
     }
 
@@ -218,6 +219,8 @@ namespace Microsoft.Office.Interop.Outlook
         public NameSpace Session { get; }
         public string DisplayName { get; }
         public string StoreID { get; }
+        /// <summary>Host: the store's server cannot be reached; Restrict on its folders fails.</summary>
+        public bool Getrennt { get; set; }
         public PropertyAccessor PropertyAccessor { get; }
 
         public Folder GetDefaultFolder(OlDefaultFolders FolderType)
@@ -285,6 +288,7 @@ namespace Microsoft.Office.Interop.Outlook
         /// <summary>Evaluates filters of the form "[ReceivedTime] &gt;= 'date'" (date in the culture's "g" form).</summary>
         public Items Restrict(string Filter)
         {
+            if (_ordner.Store.Getrennt) throw new COMException("Der Server des Postfachs ist nicht erreichbar.");
             Match m = Regex.Match(Filter, @"^\s*\[(\w+)\]\s*(>=|<=|>|<|=)\s*'([^']*)'\s*$");
             if (!m.Success) throw new COMException("Bedingung ist ungültig: " + Filter);
             DateTime grenze = DateTime.ParseExact(m.Groups[3].Value, "g", CultureInfo.CurrentCulture);
@@ -423,10 +427,12 @@ namespace Microsoft.Office.Interop.Outlook
         public Attachment this[object Index] => new Attachment(_liste, _liste[Convert.ToInt32(Index) - 1]);
         public IEnumerator GetEnumerator() { return _liste.Select(a => new Attachment(_liste, a)).ToList().GetEnumerator(); }
 
+        /// <summary>olOLE stands for an object embedded in the editor: it is sent, but cannot be saved as a file.</summary>
         public Attachment Add(object Source, object Type = null, object Position = null, object DisplayName = null)
         {
             string pfad = (string)Source;
-            var a = new AnhangDaten { Name = DisplayName as string ?? Path.GetFileName(pfad), Bytes = File.ReadAllBytes(pfad) };
+            var a = new AnhangDaten { Name = DisplayName as string ?? Path.GetFileName(pfad), Bytes = File.ReadAllBytes(pfad),
+                                      Art = Type is OlAttachmentType art ? art : OlAttachmentType.olByValue };
             _liste.Add(a);
             return new Attachment(_liste, a);
         }
@@ -440,7 +446,11 @@ namespace Microsoft.Office.Interop.Outlook
         public string FileName => _a.Name;
         public int Size => _a.Bytes.Length;
         public PropertyAccessor PropertyAccessor => new PropertyAccessor(_a.Eigenschaften);
-        public void SaveAsFile(string Path) { File.WriteAllBytes(Path, _a.Bytes); }
+        public void SaveAsFile(string Path)
+        {
+            if (_a.Art == OlAttachmentType.olOLE) throw new COMException("Ein eingebettetes Objekt lässt sich nicht als Datei speichern.");
+            File.WriteAllBytes(Path, _a.Bytes);
+        }
         public void Delete() { _liste.Remove(_a); }
     }
 
