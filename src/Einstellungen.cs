@@ -153,9 +153,9 @@ namespace ElveVo
             {
                 if (File.Exists(ZentralerRegelPfad))
                 {
-                    foreach (string az in File.ReadAllLines(ZentralerRegelPfad))
+                    foreach (string roh in File.ReadAllLines(ZentralerRegelPfad))
                     {
-                        string zeile = az.Trim();
+                        string zeile = roh.Trim();
                         if (zeile == "" || zeile.StartsWith("#") || zeile.StartsWith(";")) { continue; }
                         // Example line "example.org;nein" gives a domain rule without encryption.
                         // Comma and tab also separate columns.

@@ -24,17 +24,17 @@ namespace ElveVo
             Text = "MailPGP – Einstellungen";
             Symbol.Setze(this);
 
-            // The sizes below are in 96-DPI pixels and pass through LogicalBreite, so font scaling
+            // The sizes below are in 96-DPI pixels and pass through SkaliertX, so font scaling
             // and DPI scaling add up here.
             AutoScaleMode = AutoScaleMode.Font;   // passt sich der Schriftgröße an
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.Sizable;
             MaximizeBox = false;
             MinimizeBox = false;
-            // LogicalBreite scales a 96-DPI pixel value to the monitor DPI. For example, 600 at
+            // SkaliertX scales a 96-DPI pixel value to the monitor DPI. For example, 600 at
             // 144 DPI becomes 900.
-            ClientSize = new Size(LogicalBreite(600), LogicalBreite(560));
-            MinimumSize = new Size(LogicalBreite(520), LogicalBreite(480));
+            ClientSize = new Size(SkaliertX(600), SkaliertX(560));
+            MinimumSize = new Size(SkaliertX(520), SkaliertX(480));
 
             var raster = new TableLayoutPanel
             {
@@ -120,7 +120,7 @@ namespace ElveVo
             _regeln = new DataGridView
             {
                 Dock = DockStyle.Fill,
-                MinimumSize = new Size(0, LogicalBreite(140)),
+                MinimumSize = new Size(0, SkaliertX(140)),
                 AllowUserToAddRows = true,
                 AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
                 ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize
@@ -287,7 +287,7 @@ namespace ElveVo
             Protokoll.Schreiben("Einstellungen gespeichert (" + e.LokaleRegeln.Count + " lokale Regeln).");
         }
 
-        private int LogicalBreite(int px) { using (Graphics g = CreateGraphics()) return (int)Math.Round(px * (g.DpiX / 96.0)); }
+        private int SkaliertX(int px) { using (Graphics g = CreateGraphics()) return (int)Math.Round(px * (g.DpiX / 96.0)); }
 
         /// <summary>
         /// ToString supplies the text the combo box displays. Wert is the key ID that gets stored.

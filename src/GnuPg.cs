@@ -53,8 +53,8 @@ namespace ElveVo
                 return null;
             // Takes the last space-separated word of the first output line.
             string vollzeile = ergebnis.Split('\n')[0].Trim();
-            int rangold = vollzeile.LastIndexOf(' ');
-            return (rangold >= 0) ? vollzeile.Substring(rangold + 1) : vollzeile;
+            int letztesLeerzeichen = vollzeile.LastIndexOf(' ');
+            return (letztesLeerzeichen >= 0) ? vollzeile.Substring(letztesLeerzeichen + 1) : vollzeile;
         }
 
         internal static string AntwortKurz(string status)
@@ -62,9 +62,9 @@ namespace ElveVo
             if (string.IsNullOrWhiteSpace(status))
                 return "(keine Antwort)";
             List<string> gefunden = new List<string>();
-            foreach (string rzeil in status.Split('\n'))
+            foreach (string roh in status.Split('\n'))
             {
-                string zeile = rzeil.Trim();
+                string zeile = roh.Trim();
                 if (zeile == "")
                     continue;
                 // Status lines begin with "[GNUPG:] ", which is 9 characters long, so Substring(9)
@@ -229,18 +229,18 @@ namespace ElveVo
             if (vorhanden.Count == 0)
                 return null;
 
-            string eintrag = Path.GetTempFileName();
+            string eingabe = Path.GetTempFileName();
             string datei = Path.GetTempFileName();
             try
             {
-                File.WriteAllBytes(eintrag, klartext);
+                File.WriteAllBytes(eingabe, klartext);
                 // GetTempFileName creates the file, so it is deleted here before gpg writes its
                 // output to that name.
                 File.Delete(datei);
                 var sb = new StringBuilder("--batch --yes --trust-model always --armor ");
                 foreach (string adresse in vorhanden)
                     sb.Append("--recipient ").Append(AlsArgument(adresse)).Append(" ");
-                sb.Append("--output \"").Append(datei).Append("\" --encrypt \"").Append(eintrag).Append("\"");
+                sb.Append("--output \"").Append(datei).Append("\" --encrypt \"").Append(eingabe).Append("\"");
                 Ausfuehren(sb.ToString(), null, null, out string fehler);
                 if (File.Exists(datei) && new FileInfo(datei).Length > 0)
                     return File.ReadAllBytes(datei);
@@ -249,7 +249,7 @@ namespace ElveVo
             }
             finally
             {
-                try { File.Delete(eintrag); } catch { }
+                try { File.Delete(eingabe); } catch { }
                 try { File.Delete(datei); } catch { }
             }
         }
@@ -263,15 +263,15 @@ namespace ElveVo
                 return erg;
             }
 
-            string eintrag = Path.GetTempFileName();
+            string eingabe = Path.GetTempFileName();
             string datei = Path.GetTempFileName();
             try
             {
-                File.WriteAllBytes(eintrag, daten);
+                File.WriteAllBytes(eingabe, daten);
                 File.Delete(datei);
 
                 string argumente = "--batch --yes --pinentry-mode loopback --passphrase-fd 0 --status-fd 2 "
-                                   + "--output \"" + datei + "\" --decrypt \"" + eintrag + "\"";
+                                   + "--output \"" + datei + "\" --decrypt \"" + eingabe + "\"";
                 string fehlerAusgabe;
                 Ausfuehren(argumente, null, kennwort, out fehlerAusgabe);
 
@@ -316,7 +316,7 @@ namespace ElveVo
             }
             finally
             {
-                try { File.Delete(eintrag); } catch { }
+                try { File.Delete(eingabe); } catch { }
                 try { File.Delete(datei); } catch { }
             }
         }

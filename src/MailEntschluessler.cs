@@ -225,10 +225,10 @@ namespace ElveVo
                 Verwerfen(mail);
                 try
                 {
-                    var mail2 = kennung == null ? null
+                    var frisch = kennung == null ? null
                         : (Globals.ThisAddIn.Application.Session.GetItemFromID(kennung) as Outlook.MailItem);
-                    if (mail2 != null)
-                        FehlerMarkieren(mail2, "Unerwarteter Fehler: " + ex.Message);
+                    if (frisch != null)
+                        FehlerMarkieren(frisch, "Unerwarteter Fehler: " + ex.Message);
                 }
                 catch { }
                 return Ergebnis.Fehler;
@@ -420,48 +420,48 @@ namespace ElveVo
                 return null;
             }
 
-            foreach (var schluessel2 in moegliche)
+            foreach (var kandidat in moegliche)
             {
-                string kennwort = Kennwoerter.Holen(schluessel2.KeyId);
+                string kennwort = Kennwoerter.Holen(kandidat.KeyId);
 
                 // A remembered password is tried first, without a prompt. If it is wrong it is
                 // forgotten and we fall through to the prompt. Any other error moves on to the
                 // next key without asking.
                 if (kennwort != null)
                 {
-                    var ergebnis0 = GnuPg.Entschluesseln(daten, kennwort);
-                    if (ergebnis0.Erfolg) return ergebnis0.Daten;
-                    if (ergebnis0.FalschesKennwort)
-                        Kennwoerter.Vergessen(schluessel2);
+                    var mitGemerktem = GnuPg.Entschluesseln(daten, kennwort);
+                    if (mitGemerktem.Erfolg) return mitGemerktem.Daten;
+                    if (mitGemerktem.FalschesKennwort)
+                        Kennwoerter.Vergessen(kandidat);
                     else
                     {
-                        fehlertext = ergebnis0.Fehlertext;
+                        fehlertext = mitGemerktem.Fehlertext;
                         continue;
                     }
                 }
 
-                GpgErgebnis ergebnis2;
+                GpgErgebnis ergebnis;
                 // The prompt repeats only while the password is wrong, with no limit on attempts.
                 // Cancel or any other error ends it and goes to the next key.
                 while (true)
                 {
-                    kennwort = Kennwoerter.Abfragen(schluessel2);
+                    kennwort = Kennwoerter.Abfragen(kandidat);
                     if (kennwort == null)
                     {
                         fehlertext = "Kennworteingabe abgebrochen.";
                         break;
                     }
-                    ergebnis2 = GnuPg.Entschluesseln(daten, kennwort);
-                    if (ergebnis2.Erfolg)
+                    ergebnis = GnuPg.Entschluesseln(daten, kennwort);
+                    if (ergebnis.Erfolg)
                     {
                         // The password is remembered only after it has actually decrypted the
                         // data.
-                        Kennwoerter.Merken(schluessel2, kennwort);
-                        return ergebnis2.Daten;
+                        Kennwoerter.Merken(kandidat, kennwort);
+                        return ergebnis.Daten;
                     }
-                    if (!ergebnis2.FalschesKennwort)
+                    if (!ergebnis.FalschesKennwort)
                     {
-                        fehlertext = ergebnis2.Fehlertext;
+                        fehlertext = ergebnis.Fehlertext;
                         break;
                     }
                 }

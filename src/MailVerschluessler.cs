@@ -50,8 +50,8 @@ namespace ElveVo
                 Einstellungen einstellung = Einstellungen.Aktuell;
                 // One recipient that needs encryption causes the mail to be encrypted for all
                 // recipients.
-                bool irgendweiteVerschluesseln = adressen.Any(adresse => einstellung.MussVerschluesseln(adresse));
-                if (!irgendweiteVerschluesseln) { return; }
+                bool irgendeinerVerschluesseln = adressen.Any(adresse => einstellung.MussVerschluesseln(adresse));
+                if (!irgendeinerVerschluesseln) { return; }
 
                 // Schlüssel je Empfänger ermitteln (Regelsatz kann andere Schlüssel liefern)
                 var empfaengerSchluessel = new List<string>();

@@ -52,11 +52,11 @@ namespace ElveVo
 
                     // Anzahl der privaten Schlüssel, dazu ihre Key-IDs.
                     var geheime = GnuPg.GeheimeSchluessel();
-                    var adressen = new List<string>();
-                    foreach (var s in geheime) adressen.Add(s.KeyId);
+                    var keyIds = new List<string>();
+                    foreach (var s in geheime) keyIds.Add(s.KeyId);
                     Protokoll.Schreiben("Private Schlüssel: " + geheime.Count
-                                         + (adressen.Count > 0
-                                               ? " (" + string.Join(", ", adressen) + ")"
+                                         + (keyIds.Count > 0
+                                               ? " (" + string.Join(", ", keyIds) + ")"
                                                : ""));
                 }
 
@@ -145,12 +145,12 @@ namespace ElveVo
                 return;   // z.B. Besprechungsanfrage oder Termin – nichts zu tun
             }
 
-            bool opfer;
+            bool abbrechen;
             // The out flag is the only way the handler learns the mail was taken over; when set,
             // Outlook's own send is cancelled so the mail does not leave twice, once handled and
             // once as typed.
-            MailVerschluessler.VorDemSenden(mail, out opfer);
-            if (opfer)
+            MailVerschluessler.VorDemSenden(mail, out abbrechen);
+            if (abbrechen)
             {
                 // Die Mail wird NICHT von Outlook selbst losgeschickt.
                 cancel = true;
