@@ -274,7 +274,7 @@ namespace ElveVo
                 if (string.IsNullOrWhiteSpace(muster)) continue;
                 // An untouched checkbox cell holds null rather than a bool, and that counts as
                 // false.
-                bool ver = zeile.Cells[1].Value is bool && (bool)zeile.Cells[1].Value;
+                bool ver = zeile.Cells[1].Value is bool haken && haken;
                 var schl = zeile.Cells[2].Value as string;
                 e.LokaleRegeln.Add(new SendeRegel
                 {

@@ -261,7 +261,7 @@ namespace ElveVo
             if (mail == null) return;
             try
             {
-                var p = mail.UserProperties.Find(MarkierungsFeld) as Outlook.UserProperty;
+                var p = mail.UserProperties.Find(MarkierungsFeld);
                 if (p != null) p.Delete();
             }
             catch { }
@@ -285,7 +285,7 @@ namespace ElveVo
 
         private static bool SchonVerarbeitet(Outlook.MailItem mail)
         {
-            var p = mail.UserProperties.Find(MarkierungsFeld) as Outlook.UserProperty;
+            var p = mail.UserProperties.Find(MarkierungsFeld);
             // Only a value starting with "entschluesselt" counts as done. Mails marked "fehler:
             // ..." are examined again.
             return p != null && (p.Value as string ?? "").StartsWith("entschluesselt");
@@ -669,7 +669,7 @@ namespace ElveVo
 
         private static void Markieren(Outlook.MailItem mail, string wert)
         {
-            var p = mail.UserProperties.Find(MarkierungsFeld) as Outlook.UserProperty;
+            var p = mail.UserProperties.Find(MarkierungsFeld);
             if (p == null)
                 p = mail.UserProperties.Add(MarkierungsFeld, Outlook.OlUserPropertyType.olText, false);
             p.Value = wert;
@@ -720,11 +720,11 @@ namespace ElveVo
             _kategorieGeprueft = true;
             try
             {
-                foreach (var cat in anwendung.Session.Categories)
+                foreach (Outlook.Category kategorie in anwendung.Session.Categories)
                 {
                     // An existing category with this exact name is reused, and its colour is left
                     // unchanged.
-                    if (((Outlook.Category)cat).Name == FehlerKategorie) return;
+                    if (kategorie.Name == FehlerKategorie) return;
                 }
                 anwendung.Session.Categories.Add(FehlerKategorie,
                     Outlook.OlCategoryColor.olCategoryColorRed, Type.Missing);

@@ -179,7 +179,7 @@ namespace ElveVo
                     try
                     {
                         object smtp = eintrag.PropertyAccessor.GetProperty(SmtpEigenschaft);
-                        if (smtp is string && ((string)smtp).Contains("@")) { return (string)smtp; }
+                        if (smtp is string text && text.Contains("@")) { return text; }
                     }
                     catch { }
                 }

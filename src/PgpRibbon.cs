@@ -17,7 +17,7 @@ namespace ElveVo
     public class PgpRibbon : IRibbonExtensibility
     {
         // ---------------------------------------------------------------
-        // Erweiterte Multifunk­tionsleiste anlegen
+        // Erweiterte Multifunktionsleiste anlegen
         // ---------------------------------------------------------------
         public string GetCustomUI(string ribbonID)
         {

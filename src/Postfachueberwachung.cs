@@ -62,8 +62,7 @@ namespace ElveVo
                     var eingang = (Outlook.Folder)postfach.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderInbox);
                     // The Items object is kept in the list, otherwise its ItemAdd event dies with it.
                     Outlook.Items eintraege = eingang.Items;
-                    Outlook.Store eigner = postfach;
-                    eintraege.ItemAdd += eintrag => NeuerEintrag(eintrag, eigner);
+                    eintraege.ItemAdd += eintrag => NeuerEintrag(eintrag, postfach);
                     _ueberwachteOrdner.Add(eintraege);
                     _posteingaenge.Add(eingang);
                     _gesendetOrdner.Add((Outlook.Folder)postfach.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderSentMail));

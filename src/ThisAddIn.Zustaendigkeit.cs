@@ -250,13 +250,12 @@ namespace ElveVo
             bool ich = zustaendig != null && zustaendig == eigene;
 
             // Die Entscheidung auch protokollieren, sie entscheidet darüber, wer eine Mail nicht sieht.
-            string merk = e.Postfach;
             string letzte;
             string jetzig = ich ? "ich" : (zustaendig != null ? zustaendig : "niemand");
             // Logged only when the outcome for this mailbox changes, not on every call.
-            if (!_letzteEntscheidung.TryGetValue(merk, out letzte) || letzte != jetzig)
+            if (!_letzteEntscheidung.TryGetValue(e.Postfach, out letzte) || letzte != jetzig)
             {
-                _letzteEntscheidung[merk] = jetzig;
+                _letzteEntscheidung[e.Postfach] = jetzig;
                 Protokoll.Schreiben("Zuständigkeit " + e.Postfach + ": " + (ich
                     ? "wird von mir entschlüsselt."
                     : (zustaendig != null ? "entschlüsselt " + zustaendig + "." : "niemand aus der Liste ist angemeldet, alle entschlüsseln mit Wartezeit.")));
